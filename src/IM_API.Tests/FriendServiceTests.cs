@@ -76,10 +76,19 @@ public class FriendServiceTests
         var dto = new FriendRequestDto
         {
             ToUserId = 2,
-            FromUserId = 2,
+            FromUserId = 1,
             Description = "Hello",
             RemarkName = "测试备注"
         };
+
+        // 2. Act
+        var requestId = await service.SendFriendRequestAsync(dto);
+
+        // 3. Assert
+        var saved = await context.FriendRequests.FindAsync(requestId);
+        Assert.Equal(1, saved.RequestUser);
+        Assert.Equal(2, saved.ResponseUser);
+        _mockEndpoint.Verify(p => p.Publish(saved, It.IsAny<CancellationToken>()), Times.Once);
     }
 
     [Fact]
@@ -171,5 +180,29 @@ public class FriendServiceTests
 
         // 4. Act: 请求获取非拉黑自己的列表
         var result = await service.GetFriendListAsync(1, 1, 10, false);
+
+        // 5. Assert: 只返回正常状态的好友
+        var only = Assert.Single(result);
+        Assert.Equal(2, only.FriendId);
+    }
+
+    [Fact]
+    public async Task AcceptFriendRequestAsync_ShouldAddBothFriends_OnlyOnce()
+    {
+        var context = CreateDbContext();
+        context.FriendRequests.Add(new FriendRequest { Id = 7, RequestUser = 1, ResponseUser = 2, State = 0, RemarkName = "备注" });
+        await context.SaveChangesAsync();
+
+        // 使用程序自己的 MapperConfig
+        var mapper = new MapperConfiguration(cfg => cfg.AddProfile<MapperConfig>()).CreateMapper();
+        var service = new FriendService(context, _mockLogger.Object, mapper, _mockEndpoint.Object);
+
+        await service.AcceptFriendRequestAsync(7);
+
+        Assert.Equal(1, (await context.FriendRequests.FindAsync(7)).State);
+        Assert.Single(await service.GetFriendListAsync(1, 1, 10, false), f => f.FriendId == 2);
+        Assert.Single(await service.GetFriendListAsync(2, 1, 10, false), f => f.FriendId == 1);
+        // 已处理的申请不能再同意
+        await Assert.ThrowsAsync<BaseException>(() => service.AcceptFriendRequestAsync(7));
     }
 }

@@ -218,4 +218,24 @@ public class UserServiceTests
         await Assert.ThrowsAsync<BaseException>(() =>
             service.UpdateUserAsync(123, new UpdateUserDto { NickName = "Test" }));
     }
+
+    [Fact]
+    public async Task UpdateOlineStatusAsync_ShouldRemoveTheCachedUserInfo()
+    {
+        var context = CreateDbContext();
+        context.Users.Add(new User { Id = 7, Username = "test", Password = "p" });
+        await context.SaveChangesAsync();
+
+        // 缓存中有该用户的旧信息
+        var cacheMock = new Mock<ICacheService>();
+        var stale = new UserInfoDto { Id = 7, Username = "cached" };
+        cacheMock.Setup(c => c.GetAsync<UserInfoDto>("user:7")).ReturnsAsync(stale);
+        var service = new UserService(context, Mock.Of<ILogger<UserService>>(), CreateMapper(), cacheMock.Object, Mock.Of<IConnectionMultiplexer>());
+
+        Assert.Same(stale, await service.GetUserInfoAsync(7));
+        await service.UpdateOlineStatusAsync(7, UserOnlineStatus.Online);
+
+        // 状态改变后删除同一个缓存键
+        cacheMock.Verify(c => c.RemoveAsync("user:7"), Times.Once);
+    }
 }
