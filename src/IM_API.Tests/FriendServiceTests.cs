@@ -117,6 +117,7 @@ public class FriendServiceTests
             Id = 2, Password = "123", Username = "111"
         };
         context.Users.Add(u2);
+        context.Users.Add(new User { Id = 1, Password = "123", Username = "000" });
         
         context.FriendRequests.Add(new FriendRequest { 
             RequestUser = 1, 
@@ -130,7 +131,8 @@ public class FriendServiceTests
         var service = CreateService(context);
         
         // 3. 确保新增好友走了异常
-        await Assert.ThrowsAsync<BaseException>(() => service.SendFriendRequestAsync(new FriendRequestDto { ToUserId = 2 }));
+        var ex = await Assert.ThrowsAsync<BaseException>(() => service.SendFriendRequestAsync(new FriendRequestDto { FromUserId = 1, ToUserId = 2 }));
+        Assert.Equal("好友申请已发送，请勿重复申请", ex.Message);
     }
 
     [Fact]
