@@ -157,7 +157,7 @@ public class FriendServiceTests
         var service = CreateService(context);
 
         // 3. 拉黑好友
-        await service.BlockeFriendAsync(50);
+        await service.BlockFriendAsync(50);
         
         // 5. Assert
         var updatedFriend = await context.Friends.FindAsync(50);

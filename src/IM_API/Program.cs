@@ -61,7 +61,7 @@ app.MapPost("/api/users/{id}/status/{status}", (int id, UserOnlineStatus status,
 
 app.MapPost("/api/friends/requests", (FriendRequestDto dto, FriendService service) => service.SendFriendRequestAsync(dto));
 app.MapPost("/api/friends/requests/{id}/accept", (int id, FriendService service) => service.AcceptFriendRequestAsync(id));
-app.MapPost("/api/friends/{id}/block", (int id, FriendService service) => service.BlockeFriendAsync(id));
+app.MapPost("/api/friends/{id}/block", (int id, FriendService service) => service.BlockFriendAsync(id));
 app.MapGet("/api/friends/{userId}", (int userId, int page, int limit, bool desc, FriendService service) =>
     service.GetFriendListAsync(userId, page, limit, desc));
 

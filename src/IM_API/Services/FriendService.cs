@@ -59,7 +59,7 @@ public class FriendService
         await _context.SaveChangesAsync();
     }
 
-    public async Task BlockeFriendAsync(int friendId)
+    public async Task BlockFriendAsync(int friendId)
     {
         var friend = await _context.Friends.FindAsync(friendId) ?? throw new BaseException("好友关系不存在");
         friend.StatusEnum = FriendStatus.Block;
