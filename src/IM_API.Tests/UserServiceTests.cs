@@ -152,7 +152,7 @@ public class UserServiceTests
     }
 
     [Fact]
-    public async Task UpdateOlineStatusAsync_ShouldUpdateStatus()
+    public async Task UpdateOnlineStatusAsync_ShouldUpdateStatus()
     {
         // Arrange
         var context = CreateDbContext();
@@ -168,7 +168,7 @@ public class UserServiceTests
         var service = CreateService(context);
 
         // Act
-        bool result = await service.UpdateOlineStatusAsync(5, UserOnlineStatus.Online);
+        bool result = await service.UpdateOnlineStatusAsync(5, UserOnlineStatus.Online);
 
         // Assert
         Assert.True(result);
@@ -177,13 +177,13 @@ public class UserServiceTests
     }
 
     [Fact]
-    public async Task UpdateOlineStatusAsync_ShouldThrow_WhenUserNotFound()
+    public async Task UpdateOnlineStatusAsync_ShouldThrow_WhenUserNotFound()
     {
         var context = CreateDbContext();
         var service = CreateService(context);
 
         await Assert.ThrowsAsync<BaseException>(() =>
-            service.UpdateOlineStatusAsync(999, UserOnlineStatus.Online));
+            service.UpdateOnlineStatusAsync(999, UserOnlineStatus.Online));
     }
 
     [Fact]
@@ -220,7 +220,7 @@ public class UserServiceTests
     }
 
     [Fact]
-    public async Task UpdateOlineStatusAsync_ShouldRemoveTheCachedUserInfo()
+    public async Task UpdateOnlineStatusAsync_ShouldRemoveTheCachedUserInfo()
     {
         var context = CreateDbContext();
         context.Users.Add(new User { Id = 7, Username = "test", Password = "p" });
@@ -233,7 +233,7 @@ public class UserServiceTests
         var service = new UserService(context, Mock.Of<ILogger<UserService>>(), CreateMapper(), cacheMock.Object, Mock.Of<IConnectionMultiplexer>());
 
         Assert.Same(stale, await service.GetUserInfoAsync(7));
-        await service.UpdateOlineStatusAsync(7, UserOnlineStatus.Online);
+        await service.UpdateOnlineStatusAsync(7, UserOnlineStatus.Online);
 
         // 状态改变后删除同一个缓存键
         cacheMock.Verify(c => c.RemoveAsync("user:7"), Times.Once);

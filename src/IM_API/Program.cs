@@ -57,7 +57,7 @@ app.MapPut("/api/users/{id}", (int id, UpdateUserDto dto, UserService service) =
 app.MapPost("/api/users/{id}/password", (int id, string oldPassword, string newPassword, UserService service) =>
     service.ResetPasswordAsync(id, oldPassword, newPassword));
 app.MapPost("/api/users/{id}/status/{status}", (int id, UserOnlineStatus status, UserService service) =>
-    service.UpdateOlineStatusAsync(id, status));
+    service.UpdateOnlineStatusAsync(id, status));
 
 app.MapPost("/api/friends/requests", (FriendRequestDto dto, FriendService service) => service.SendFriendRequestAsync(dto));
 app.MapPost("/api/friends/requests/{id}/accept", (int id, FriendService service) => service.AcceptFriendRequestAsync(id));

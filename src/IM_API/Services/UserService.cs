@@ -78,7 +78,7 @@ public class UserService
         return true;
     }
 
-    public async Task<bool> UpdateOlineStatusAsync(int id, UserOnlineStatus status)
+    public async Task<bool> UpdateOnlineStatusAsync(int id, UserOnlineStatus status)
     {
         var user = await FindUserAsync(id);
         user.OnlineStatusEnum = status;
