@@ -112,17 +112,13 @@ public class FriendServiceTests
         var context = CreateDbContext();
 
         // 1. 准备基础测试数据（用户）
-        var u2 = new User
-        {
-            Id = 2, Password = "123", Username = "111"
-        };
-        context.Users.Add(u2);
+        context.Users.Add(new User { Id = 2, Password = "123", Username = "111" });
         context.Users.Add(new User { Id = 1, Password = "123", Username = "000" });
         
         context.FriendRequests.Add(new FriendRequest { 
             RequestUser = 1, 
             ResponseUser = 2, 
-            State = (sbyte)0,
+            State = 0,
             RemarkName = "测试备注"
         });
         await context.SaveChangesAsync();
